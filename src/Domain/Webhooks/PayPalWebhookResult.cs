@@ -1,0 +1,13 @@
+namespace Renrelia.Hostpanel.Plugins.PayPal.Domain.Webhooks;
+
+public sealed record PayPalWebhookResult(
+    bool Verified,
+    PayPalWebhookEvent Event
+)
+{
+    /// <summary>
+    /// Redeclared properties take the constructor arguments through these initializers.
+    /// </summary>
+    public bool Verified { get; init; } = Verified;
+    public PayPalWebhookEvent Event { get; init; } = Event;
+}
