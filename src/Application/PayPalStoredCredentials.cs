@@ -293,7 +293,7 @@ internal sealed class PayPalStoredCredentials
         // A pending payment is still with PayPal, so it is accepted, or handed to the payer when there is a page to act on, rather than declined.
         return status.State switch
         {
-            GatewayPaymentState.Captured => new StoredChargeResult(SdkStoredCharge.Succeeded, status.TransactionId, status.AmountMinor, status.Currency, null),
+            GatewayPaymentState.Completed => new StoredChargeResult(SdkStoredCharge.Succeeded, status.TransactionId, status.AmountMinor, status.Currency, null),
             GatewayPaymentState.Failed or GatewayPaymentState.Refunded => Declined(),
             GatewayPaymentState.Pending => actionUrl is null
                 ? new StoredChargeResult(SdkStoredCharge.Accepted, null, null, null, null)

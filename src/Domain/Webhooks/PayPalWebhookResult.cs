@@ -1,6 +1,6 @@
 namespace Renrelia.Hostpanel.Plugins.PayPal.Domain.Webhooks;
 
-public sealed record PayPalWebhookResult(
+internal sealed record PayPalWebhookResult(
     bool Verified,
     PayPalWebhookEvent Event
 )
