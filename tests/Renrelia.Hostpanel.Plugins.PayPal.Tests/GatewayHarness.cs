@@ -3,6 +3,7 @@ using Hostpanel.HostStandIns;
 using Hostpanel.Sdk.Plugins.Endpoints;
 using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Payment;
+using Hostpanel.Sdk.Plugins.StoredCredentials;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using PayPalStandIn;
@@ -64,6 +65,20 @@ internal sealed class GatewayHarness
             CancellationToken.None);
         PayPal.ApproveOrder(session.GatewayOrderId);
         return (session.GatewayOrderId, await Gateway.CompleteAsync(session.GatewayOrderId, new Dictionary<string, string>(), CancellationToken.None));
+    }
+
+    /// <summary>Saves a PayPal account for the client, the buyer approving it on PayPal's site.</summary>
+    public async Task<SavedMethodResult> SaveAccountAsync(string clientReference)
+    {
+        var customer = (await Gateway.EnsureCustomerAsync(new CredentialCustomerContext(clientReference), CancellationToken.None)).CustomerRef;
+        var session = await Gateway.BeginSaveMethodAsync(new SaveMethodContext(customer, ReturnUrl), CancellationToken.None);
+        Assert.Equal(SaveMethodMode.Redirect, session.Mode);
+        Assert.False((await Gateway.CompleteSaveMethodAsync(session.SessionId, CancellationToken.None)).Saved);
+
+        PayPal.ApproveSetupToken(session.SessionId);
+        var saved = await Gateway.CompleteSaveMethodAsync(session.SessionId, CancellationToken.None);
+        Assert.Equal(saved, await Gateway.CompleteSaveMethodAsync(session.SessionId, CancellationToken.None));
+        return saved;
     }
 
     /// <summary>A delivery as the host forwards it to the webhook route, optionally with another body.</summary>

@@ -100,7 +100,7 @@ public sealed class GatewayJobTests
     {
         var harness = new GatewayHarness();
 
-        var saved = await SaveAccountAsync(harness, "client-42");
+        var saved = await harness.SaveAccountAsync("client-42");
 
         Assert.True(saved.Saved);
         Assert.Equal(SavedMethodKind.PayPalAccount, saved.Method!.Kind);
@@ -111,8 +111,8 @@ public sealed class GatewayJobTests
     {
         var harness = new GatewayHarness();
         var customer = (await harness.Gateway.EnsureCustomerAsync(new CredentialCustomerContext("client-7"), None)).CustomerRef;
-        var first = (await SaveAccountAsync(harness, "client-7")).Method!.MethodRef;
-        var second = (await SaveAccountAsync(harness, "client-7")).Method!.MethodRef;
+        var first = (await harness.SaveAccountAsync("client-7")).Method!.MethodRef;
+        var second = (await harness.SaveAccountAsync("client-7")).Method!.MethodRef;
 
         Assert.Equal([(first, true), (second, false)], await DefaultsAsync(harness, customer));
 
@@ -128,7 +128,7 @@ public sealed class GatewayJobTests
     {
         var harness = new GatewayHarness();
         var customer = (await harness.Gateway.EnsureCustomerAsync(new CredentialCustomerContext("client-9"), None)).CustomerRef;
-        var method = (await SaveAccountAsync(harness, "client-9")).Method!.MethodRef;
+        var method = (await harness.SaveAccountAsync("client-9")).Method!.MethodRef;
 
         var charge = await harness.Gateway.ChargeAsync(new StoredChargeInstruction(customer, method, 1299, "978", "INV-9", "key-1"), None);
         Assert.Equal(StoredChargeOutcome.Succeeded, charge.Outcome);
@@ -205,19 +205,6 @@ public sealed class GatewayJobTests
         Assert.Equal("348", new GatewayHarness(("currency", " huf ")).Gateway.CurrencyCode);
         Assert.Equal("840", new GatewayHarness(("currency", "")).Gateway.CurrencyCode);
         Assert.Throws<InvalidOperationException>(() => new GatewayHarness(("currency", "ZAR")).Gateway.CurrencyCode);
-    }
-
-    private static async Task<SavedMethodResult> SaveAccountAsync(GatewayHarness harness, string clientReference)
-    {
-        var customer = (await harness.Gateway.EnsureCustomerAsync(new CredentialCustomerContext(clientReference), None)).CustomerRef;
-        var session = await harness.Gateway.BeginSaveMethodAsync(new SaveMethodContext(customer, GatewayHarness.ReturnUrl), None);
-        Assert.Equal(SaveMethodMode.Redirect, session.Mode);
-        Assert.False((await harness.Gateway.CompleteSaveMethodAsync(session.SessionId, None)).Saved);
-
-        harness.PayPal.ApproveSetupToken(session.SessionId);
-        var saved = await harness.Gateway.CompleteSaveMethodAsync(session.SessionId, None);
-        Assert.Equal(saved, await harness.Gateway.CompleteSaveMethodAsync(session.SessionId, None));
-        return saved;
     }
 
     private static async Task<IEnumerable<(string, bool)>> DefaultsAsync(GatewayHarness harness, string customer) =>
