@@ -173,6 +173,7 @@ public sealed class PayPalRestStandIn : HttpMessageHandler
         }
         catch (Exception e) when (e is JsonException or InvalidOperationException or NullReferenceException or FormatException)
         {
+            // A body that is not JSON, or that lacks what the call needs, is refused as PayPal does.
             answer = Error(HttpStatusCode.BadRequest, "INVALID_REQUEST");
         }
 
@@ -253,7 +254,6 @@ public sealed class PayPalRestStandIn : HttpMessageHandler
             order.VaultCustomer = (string)paypal!["attributes"]!["customer"]!["id"]!;
         }
 
-        order.Status = PayerActionRequired;
         _orders[order.Id] = order;
         return Created(Render(order));
     }
@@ -539,7 +539,7 @@ public sealed class PayPalRestStandIn : HttpMessageHandler
     {
         public string Id { get; } = id;
         public JsonObject Unit { get; } = unit;
-        public string Status { get; set; } = "CREATED";
+        public string Status { get; set; } = PayerActionRequired;
         public string? VaultCustomer { get; set; }
         public string? PaymentTokenId { get; set; }
         public List<string> Captures { get; } = [];

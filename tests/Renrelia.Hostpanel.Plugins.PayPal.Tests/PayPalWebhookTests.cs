@@ -62,8 +62,7 @@ public sealed class PayPalWebhookTests
     public async Task Verifier_TakesPayPalsVerdict_AndIsUnavailableWithoutOne()
     {
         var paypal = new PayPalRestStandIn("id", "secret", "WEBHOOK-1");
-        paypal.OpenDispute(await CaptureIdAsync(paypal));
-        var queued = paypal.TakeDeliveries().Last();
+        var queued = await CaptureDeliveryAsync(paypal);
         var delivery = PayPalWebhookDelivery.FromHeaders(queued.Headers.ToDictionary(h => h.Key.ToLowerInvariant(), h => h.Value), queued.Body);
 
         Assert.Equal(PayPalWebhookVerdict.Verified, await Verifier(paypal, "secret").VerifyAsync(delivery, None));
@@ -108,13 +107,15 @@ public sealed class PayPalWebhookTests
         return new PayPalWebhookVerifier(webhookId, () => api, NullLogger.Instance);
     }
 
-    private static async Task<string> CaptureIdAsync(PayPalRestStandIn paypal)
+    /// <summary>Pays an order through the plugin's client and gives the delivery PayPal queued for its capture.</summary>
+    private static async Task<StandInDelivery> CaptureDeliveryAsync(PayPalRestStandIn paypal)
     {
         var api = new PayPalApiClient(new HttpClient(paypal), new PayPalClientOptions(PayPalMode.Sandbox, "id", "secret"), NullLogger.Instance);
         var order = await api.CreateOrderAsync(
             new PaymentInstruction("INV-1", 1000, "https://panel.example/return"),
             PayPalCurrencies.FromAlpha("USD")!, null, "request-1", None);
         paypal.ApproveOrder(order.Id);
-        return (await api.CaptureOrderAsync(order.Id, None)).Captures.Single().Id;
+        await api.CaptureOrderAsync(order.Id, None);
+        return paypal.TakeDeliveries().Last();
     }
 }
