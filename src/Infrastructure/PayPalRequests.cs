@@ -21,6 +21,8 @@ internal static class PayPalRequests
     // Saved for later charges made by the merchant, once PayPal has taken the payment.
     private const string StoreOnSuccess = "ON_SUCCESS";
     private const string MerchantUsage = "MERCHANT";
+
+    // A payment token is made from the setup token the buyer approved.
     private const string SetupTokenType = "SETUP_TOKEN";
 
     private static readonly JsonSerializerOptions JsonOptions = new()
