@@ -39,7 +39,6 @@ public enum SaveMethodMode
 
 public enum SavedMethodKind
 {
-    Card,
     PayPalAccount,
 }
 
@@ -52,7 +51,6 @@ public enum PluginHealth
 
 public enum PluginArea
 {
-    Admin,
     ExternalEvent,
 }
 
