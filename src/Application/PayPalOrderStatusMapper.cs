@@ -108,7 +108,7 @@ internal static class PayPalOrderStatusMapper
             case PayPalCaptureStatus.Failed:
                 return new GatewayPaymentStatus(GatewayPaymentState.Failed, null, raw)
                 {
-                    FailureReason = PaymentFailureReason.ProfileImportFailed
+                    FailureReason = PaymentFailureReason.PaymentFailed
                 };
 
             default:

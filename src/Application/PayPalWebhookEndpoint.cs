@@ -4,6 +4,7 @@ using Hostpanel.Sdk.Plugins.Store;
 using Renrelia.Hostpanel.Plugins.PayPal.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.PayPal.Domain.Enums;
 using Renrelia.Hostpanel.Plugins.PayPal.Domain.Webhooks;
+using Renrelia.Hostpanel.Plugins.PayPal.Infrastructure.Exceptions;
 using Microsoft.Extensions.Logging;
 using System.Text;
 
@@ -164,13 +165,24 @@ internal sealed class PayPalWebhookEndpoint
             @event.GatewayOrderId,
             @event.Reason);
 
-        // The order is taken from the event when it can be read there, and only worked out here when it cannot: a resolved dispute
-        // names its capture and not the order that capture was taken for.
-        string? gatewayOrderId = @event.GatewayOrderId ?? await FindOrderIdAsync(@event, eventId, ct);
+        try
+        {
+            // The order is taken from the event when it can be read there, and only worked out here when it cannot: a resolved dispute
+            // names its capture and not the order that capture was taken for.
+            string? gatewayOrderId = @event.GatewayOrderId ?? await FindOrderIdAsync(@event, eventId, ct);
 
-        // A null order id, or a host without the payment interface, means nothing is requested,
-        // yet the delivery is still acknowledged.
-        await RequestOrderReadAsync(call.Host, gatewayOrderId, eventId, ct);
+            // A null order id, or a host without the payment interface, means nothing is requested,
+            // yet the delivery is still acknowledged.
+            await RequestOrderReadAsync(call.Host, gatewayOrderId, eventId, ct);
+        }
+        catch when (call.Store is IPluginStoreAdvanced advanced)
+        {
+            // A delivery cancelled or failed after its event was recorded is forgotten again, so
+            // PayPal's retry of it is not taken for a redelivery.
+            await advanced.RemoveAsync(EventKeyPrefix + eventId, CancellationToken.None);
+            throw;
+        }
+
         return Text(200, Acknowledged);
     }
 
@@ -188,7 +200,8 @@ internal sealed class PayPalWebhookEndpoint
     /// </param>
     /// <remarks>
     /// A resolved dispute names its capture and not the order that capture was taken for, so the order is looked up through the capture.
-    /// A failed lookup is logged and gives null.
+    /// A lookup PayPal did not answer, or answered with a server error, propagates so that the delivery is retried; any other
+    /// failed lookup is logged and gives null.
     /// </remarks>
     private async Task<string?> FindOrderIdAsync(PayPalWebhookEvent @event, string eventId, CancellationToken ct)
     {
@@ -198,11 +211,12 @@ internal sealed class PayPalWebhookEndpoint
 
         try
         {
-            // Cancellation propagates. Any other failure, including a null from the client
-            // resolver, is logged and gives null.
+            // Cancellation propagates, and so does a failure that may not recur (no answer, or a
+            // server error), so that PayPal retries the delivery. Any other failure, including a
+            // null from the client resolver, is logged and gives null.
             return (await _client()!.GetCaptureAsync(@event.CaptureId!, ct)).OrderId;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException and not PayPalApiException { HttpStatus: 0 or >= 500 })
         {
             _logger.LogWarning("The order of the dispute in PayPal event {EventId} could not be found: {ExceptionType}", eventId, ex.GetType().Name);
             return null;

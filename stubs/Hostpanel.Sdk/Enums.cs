@@ -14,7 +14,6 @@ public enum PaymentFailureReason
 {
     CardDeclined,
     PaymentFailed,
-    ProfileImportFailed,
 }
 
 public enum PaymentRefundState

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Hostpanel.Sdk.Plugins.Enums;
+using Hostpanel.Sdk.Plugins.Host;
 using Hostpanel.Sdk.Plugins.Payment;
 using Hostpanel.Sdk.Plugins.StoredCredentials;
 using Renrelia.Hostpanel.Plugins.PayPal.Infrastructure.Exceptions;
@@ -176,6 +177,9 @@ public sealed class GatewayJobTests
         var (orderId, _) = await harness.CheckoutAsync(2500);
         var completed = harness.PayPal.TakeDeliveries().Single(d => d.EventType == "PAYMENT.CAPTURE.COMPLETED");
 
+        // A delivery cancelled before the host took the read is not counted, so PayPal's retry is.
+        var stopping = harness.Call(completed) with { Host = new StoppingHost() };
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => harness.Gateway.HandleAsync(stopping, None));
         Assert.Equal(200, (await harness.Gateway.HandleAsync(harness.Call(completed), None)).Status);
         Assert.Equal(200, (await harness.Gateway.HandleAsync(harness.Call(completed), None)).Status);
         Assert.Equal([orderId], harness.Host.OrderReads);
@@ -209,4 +213,10 @@ public sealed class GatewayJobTests
 
     private static async Task<IEnumerable<(string, bool)>> DefaultsAsync(GatewayHarness harness, string customer) =>
         (await harness.Gateway.ListMethodsAsync(customer, None)).Select(m => (m.MethodRef, m.IsDefault));
+
+    /// <summary>A host that is stopping, so asking it to read an order is cancelled.</summary>
+    private sealed class StoppingHost : IPluginHostPaymentApi
+    {
+        public Task RequestOrderReadAsync(string gatewayOrderId, CancellationToken ct) => Task.FromCanceled(new CancellationToken(true));
+    }
 }

@@ -15,6 +15,7 @@ public sealed class PayPalOrderStatusMapperTests
     [InlineData("COMPLETED", "PENDING", "ECHECK", GatewayPaymentState.Pending, "COMPLETED/PENDING/ECHECK")]
     [InlineData("COMPLETED", "REFUNDED", null, GatewayPaymentState.Pending, "COMPLETED/REFUNDED")]
     [InlineData("COMPLETED", "DECLINED", null, GatewayPaymentState.Failed, "COMPLETED/DECLINED")]
+    [InlineData("COMPLETED", "FAILED", null, GatewayPaymentState.Failed, "COMPLETED/FAILED")]
     [InlineData("COMPLETED", "PARTIALLY_REFUNDED", null, GatewayPaymentState.Completed, "COMPLETED/PARTIALLY_REFUNDED")]
     public void Map_SettlesOnlyOnACompletedCapture(string orderStatus, string? captureStatus, string? reason, GatewayPaymentState state, string raw)
     {
@@ -24,6 +25,7 @@ public sealed class PayPalOrderStatusMapperTests
 
         Assert.Equal((state, raw), (status.State, status.RawStatus));
         Assert.Equal(state == GatewayPaymentState.Completed ? "CAP-1" : null, status.TransactionId);
+        Assert.Equal(captureStatus switch { "DECLINED" => PaymentFailureReason.CardDeclined, "FAILED" => PaymentFailureReason.PaymentFailed, _ => (PaymentFailureReason?)null }, status.FailureReason);
     }
 
     [Theory]
