@@ -5,14 +5,14 @@ namespace Renrelia.Hostpanel.Plugins.PayPal.Domain;
 /// </summary>
 /// <param name="Id">The capture ID (the transaction the lifecycle correlates on).</param>
 /// <param name="Status">
-/// The capture status — <see cref="PayPalCaptureStatuses.Completed"/>,
-/// <see cref="PayPalCaptureStatuses.Pending"/>, or
-/// <see cref="PayPalCaptureStatuses.Declined"/>.
+/// The capture status — <see cref="Enums.PayPalCaptureStatus.Completed"/>,
+/// <see cref="Enums.PayPalCaptureStatus.Pending"/>, or
+/// <see cref="Enums.PayPalCaptureStatus.Declined"/>.
 /// </param>
 /// <param name="CurrencyCode">The ISO-4217 alpha-3 code of the captured amount.</param>
-/// <param name="Value">The authoritative amount, as wire text (API §12).</param>
+/// <param name="Value">The authoritative amount, as wire text.</param>
 /// <param name="PendingReason">
-/// Why a <see cref="PayPalCaptureStatuses.Pending"/> capture is pending, or <c>null</c>
+/// Why a <see cref="Enums.PayPalCaptureStatus.Pending"/> capture is pending, or <c>null</c>
 /// when it has not reported one.
 /// </param>
 /// <param name="OrderId">The PayPal order the capture belongs to, or <c>null</c> when absent.</param>

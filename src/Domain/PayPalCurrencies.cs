@@ -31,7 +31,7 @@ internal static class PayPalCurrencies
 
     /// <summary>
     /// The API's canonical <c>value</c> text for <paramref name="amountMinor"/> in
-    /// <paramref name="currency"/> — written at the currency's wire decimal places (API §12).
+    /// <paramref name="currency"/> — written at the currency's wire decimal places.
     /// </summary>
     /// <exception cref="ArgumentException">
     /// The amount is not a whole number in this currency's own unit — PayPal's wire
@@ -94,7 +94,7 @@ internal static class PayPalCurrencies
     /// <summary>
     /// An API <c>value</c> back to minor units, or <c>null</c> when it is invalid —
     /// never an exception, because the inbound boundary refuses the one record instead
-    /// of failing the batch (V1-15 §2.10). Range is finance's to validate (API §12).
+    /// of failing the batch. Range is finance's to validate.
     /// </summary>
     public static long? ToMinor(string? value, PayPalCurrency currency)
     {

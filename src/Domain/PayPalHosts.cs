@@ -2,7 +2,7 @@ namespace Renrelia.Hostpanel.Plugins.PayPal.Domain;
 
 /// <summary>
 /// Where this plugin may point a redirect and send the buyer's browser. It talks to
-/// exactly one vendor (PAY-API-CONTRACT-V1.md §4.11), so every navigation target must
+/// exactly one vendor, so every navigation target must
 /// be that vendor's.
 /// </summary>
 internal static class PayPalHosts
@@ -11,7 +11,7 @@ internal static class PayPalHosts
 
     /// <summary>
     /// True for an https URL on PayPal — the bare domain or a subdomain, case-insensitively.
-    /// API §4.11's storefront rule, applied to whatever PayPal hands back, because that is
+    /// The rule is applied to whatever PayPal hands back, because that is
     /// where this plugin goes.
     /// </summary>
     public static bool IsPayPalHttpsUrl(string? url)

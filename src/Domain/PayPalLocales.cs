@@ -4,7 +4,7 @@ namespace Renrelia.Hostpanel.Plugins.PayPal.Domain;
 /// The platform's language codes mapped to the <c>locale</c> PayPal renders — PayPal
 /// uses ISO 3166-1 alpha-2 region tags, not bare languages, and refuses anything else.
 /// Unlisted languages resolve to nothing so the locale stays the buyer's own
-/// <c>Accept-Language</c> (V1-15 §7.10, cross-module-events-preferences.md §2.3).
+/// <c>Accept-Language</c>.
 /// </summary>
 internal static class PayPalLocales
 {

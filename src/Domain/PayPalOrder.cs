@@ -4,7 +4,7 @@ namespace Renrelia.Hostpanel.Plugins.PayPal.Domain;
 /// The handful of v2 order facts this plugin reads back — everything else in the
 /// response (payment source, payer, links) is PayPal's business, not the lifecycle's.
 /// </summary>
-/// <param name="Id">The PayPal order ID the finalise path captures (API §4.11).</param>
+/// <param name="Id">The PayPal order ID the finalise path captures.</param>
 /// <param name="Status">The order status — <c>APPROVED</c>, <c>COMPLETED</c>, etc.</param>
 /// <param name="ApprovalUrl">The buyer-approval URL, or <c>null</c> after capture.</param>
 /// <param name="Captures">The captured payments inside the order's purchase units.</param>

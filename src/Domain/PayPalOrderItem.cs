@@ -1,6 +1,6 @@
 namespace Renrelia.Hostpanel.Plugins.PayPal.Domain;
 
-/// <summary>One line of an itemised order (API §4.11): a name, a quantity, and the unit price.</summary>
+/// <summary>One line of an itemised order: a name, a quantity, and the unit price.</summary>
 /// <param name="Name">The line description.</param>
 /// <param name="Quantity">The whole quantity — PayPal itemises whole units.</param>
 /// <param name="UnitAmountMinor">The unit price, in the order's own currency minor units.</param>

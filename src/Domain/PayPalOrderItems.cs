@@ -5,7 +5,7 @@ namespace Renrelia.Hostpanel.Plugins.PayPal.Domain;
 /// <summary>
 /// Turns an invoice's lines into a PayPal itemisation, or refuses to: PayPal carries
 /// whole, whole-unit quantities and per-unit prices, so anything its items must sum to
-/// has to be representable exactly (API §4.11).
+/// has to be representable exactly.
 /// </summary>
 internal static class PayPalOrderItems
 {
@@ -14,7 +14,7 @@ internal static class PayPalOrderItems
     /// <summary>
     /// The itemisation for these lines, or <c>null</c> when they cannot be sent faithfully —
     /// the order then carries no items and buys the whole charge as one unnamed line rather
-    /// than a mis-summed or invented breakdown (V1-15 §7.10 item 8).
+    /// than a mis-summed or invented breakdown.
     /// </summary>
     public static IReadOnlyList<PayPalOrderItem>? TryBuild(
         IReadOnlyList<PaymentInvoiceLine>? lines,
