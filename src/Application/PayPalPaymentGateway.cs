@@ -81,18 +81,18 @@ public sealed class PayPalPaymentGateway : PaymentGatewayBase, IStoredCredential
 
         var currency = ConfiguredCurrency();
 
-        // The vault marker is sent only when saving was asked for and the customer ref passes the
-        // vault id check. Otherwise the order is created without one.
-        var marker = instruction.SavePaymentMethod && PayPalVaultCustomerIds.IsValid(instruction.CustomerRef)
+        // The vault customer id is sent only when saving was asked for and the customer ref passes
+        // the vault id check. Otherwise the order is created without one.
+        var vaultCustomerId = instruction.SavePaymentMethod && PayPalVaultCustomerIds.IsValid(instruction.CustomerRef)
             ? instruction.CustomerRef
             : null;
 
-        var itemsJson = PayPalOrderItems.TryBuild(instruction.Lines, instruction.AmountMinor, currency);
+        var items = PayPalOrderItems.TryBuild(instruction.Lines, instruction.AmountMinor, currency);
 
-        // Every value that shapes the order body goes into the request ids, including the item
-        // list and the vault marker. A field added to the order request should be added here too,
-        // or two orders differing only in it would get the same ids.
-        var requestIds = PayPalRequestIds.ForOrder(
+        // Every value that shapes the order body goes into the request id, including the item list
+        // and the vault customer id. A field added to the order request should be added here too,
+        // or two orders differing only in it would get the same id.
+        var requestId = PayPalRequestIds.ForOrder(
             instruction.OrderNumber,
             instruction.AmountMinor,
             currency.Alpha,
@@ -100,14 +100,14 @@ public sealed class PayPalPaymentGateway : PaymentGatewayBase, IStoredCredential
             instruction.PayerEmail,
             instruction.PayerName,
             instruction.BillingCountry,
-            itemsJson,
-            marker);
+            items,
+            vaultCustomerId);
 
         var order = await CreateClient().CreateOrderAsync(
             instruction,
             currency,
             GetConfig("brand_name"),
-            requestIds,
+            requestId,
             ct);
 
         // The approval link is handed back only when it is an https address on a PayPal host. An

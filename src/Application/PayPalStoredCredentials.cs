@@ -140,13 +140,13 @@ internal sealed class PayPalStoredCredentials
         // status and any other status all give not saved.
         if (setup == null || PayPalWire.Parse(setup.Status, PayPalSetupTokenStatus.Unknown) != PayPalSetupTokenStatus.Approved) { return NotSaved(); }
 
-        PayPalPaymentToken token2 = await client.CreatePaymentTokenAsync(sessionId, PayPalRequestIds.ForPaymentToken(sessionId), ct);
-        if (string.IsNullOrEmpty(token2.Id)) { throw new InvalidOperationException("PayPal: the saved account has no id."); }
+        PayPalPaymentToken paymentToken = await client.CreatePaymentTokenAsync(sessionId, PayPalRequestIds.ForPaymentToken(sessionId), ct);
+        if (string.IsNullOrEmpty(paymentToken.Id)) { throw new InvalidOperationException("PayPal: the saved account has no id."); }
 
         // The marker is written only once PayPal has returned an id, so a completion that fails
         // earlier starts over from the setup token next time.
-        await _markers.RememberAsync(memoryKey, token2.Id, ct);
-        return Saved(token2.Id);
+        await _markers.RememberAsync(memoryKey, paymentToken.Id, ct);
+        return Saved(paymentToken.Id);
     }
 
     public async Task<StoredChargeResult> ChargeAsync(StoredChargeInstruction instruction, CancellationToken ct)

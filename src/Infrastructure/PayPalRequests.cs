@@ -36,7 +36,7 @@ internal static class PayPalRequests
         ArgumentNullException.ThrowIfNull(currency);
 
         // The same condition PayPalPaymentGateway.CreatePaymentAsync hands PayPalRequestIds.ForOrder,
-        // so the request id always keys on the vault marker the body carries.
+        // so the request id always keys on the vault customer id the body carries.
         var vaultCustomer = instruction.SavePaymentMethod && PayPalVaultCustomerIds.IsValid(instruction.CustomerRef)
             ? instruction.CustomerRef
             : null;
