@@ -58,7 +58,7 @@ public sealed class PayPalPaymentGateway : PaymentGatewayBase, IStoredCredential
         _stored = new PayPalStoredCredentials(
             CreateClient,
             ConfiguredCurrency,
-            () => GetConfig("brand_name"),
+            () => GetConfig(PayPalConfigKeys.BrandName),
             (orderId, ct) => SettleAsync(orderId, capture: true, ct),
             new PayPalMarkerStore(pluginStore, logger),
             logger);
@@ -106,7 +106,7 @@ public sealed class PayPalPaymentGateway : PaymentGatewayBase, IStoredCredential
         var order = await CreateClient().CreateOrderAsync(
             instruction,
             currency,
-            GetConfig("brand_name"),
+            GetConfig(PayPalConfigKeys.BrandName),
             requestId,
             ct);
 
@@ -224,7 +224,7 @@ public sealed class PayPalPaymentGateway : PaymentGatewayBase, IStoredCredential
 
         // The webhook id is checked only after the credentials pass, so a connected plugin without
         // it is degraded rather than healthy.
-        return string.IsNullOrWhiteSpace(GetConfig("webhook_id"))
+        return string.IsNullOrWhiteSpace(GetConfig(PayPalConfigKeys.WebhookId))
             ? new PluginStatusReport(PluginHealth.Degraded, "Connected, but webhook_id is not set, so PayPal events are not verified.")
             : new PluginStatusReport(PluginHealth.Healthy, "Connected to PayPal.");
     }
@@ -233,7 +233,7 @@ public sealed class PayPalPaymentGateway : PaymentGatewayBase, IStoredCredential
     {
         ArgumentNullException.ThrowIfNull(call);
 
-        var webhookId = GetConfig("webhook_id");
+        var webhookId = GetConfig(PayPalConfigKeys.WebhookId);
 
         // The endpoint is built per call, so a webhook id set or cleared in the settings applies
         // at once. Without one no verifier is passed.
@@ -275,13 +275,13 @@ public sealed class PayPalPaymentGateway : PaymentGatewayBase, IStoredCredential
             {
                 order = await client.CaptureOrderAsync(gatewayOrderId, ct);
             }
-            catch (PayPalApiException ex) when (ex.ErrorName == "ORDER_ALREADY_CAPTURED")
+            catch (PayPalApiException ex) when (ex.ErrorName == PayPalErrorNames.OrderAlreadyCaptured)
             {
                 // A concurrent capture won the race. The order is captured, so the
                 // current status is read back rather than reported as a failure.
                 order = await client.GetOrderAsync(gatewayOrderId, ct);
             }
-            catch (PayPalApiException ex) when (ex.ErrorName == "INSTRUMENT_DECLINED")
+            catch (PayPalApiException ex) when (ex.ErrorName == PayPalErrorNames.InstrumentDeclined)
             {
                 // A declined instrument ends the settlement as failed with the payment-failed
                 // reason. Other capture errors propagate.
@@ -418,7 +418,7 @@ public sealed class PayPalPaymentGateway : PaymentGatewayBase, IStoredCredential
     /// Either a 404 or one of these error names counts as an unknown order.
     /// </summary>
     private static bool IsUnknownOrder(PayPalApiException ex) =>
-        ex.HttpStatus == NotFoundStatus || ex.ErrorName is "RESOURCE_NOT_FOUND" or "INVALID_RESOURCE_ID";
+        ex.HttpStatus == NotFoundStatus || ex.ErrorName is PayPalErrorNames.ResourceNotFound or PayPalErrorNames.InvalidResourceId;
 
     /// <summary>
     /// Settings are read on every call and the client is rebuilt only when the mode, client id or
@@ -427,7 +427,7 @@ public sealed class PayPalPaymentGateway : PaymentGatewayBase, IStoredCredential
     /// </summary>
     private IPayPalApi CreateClient()
     {
-        var options = new PayPalClientOptions(ConfiguredMode(), Require("client_id"), Require("client_secret"));
+        var options = new PayPalClientOptions(ConfiguredMode(), Require(PayPalConfigKeys.ClientId), Require(PayPalConfigKeys.ClientSecret));
 
         // The client and the options it was built from are swapped together under the lock, so no
         // caller sees a client paired with another configuration.
@@ -447,7 +447,7 @@ public sealed class PayPalPaymentGateway : PaymentGatewayBase, IStoredCredential
     /// The mode is trimmed and compared case-insensitively, so " Live " selects live.
     /// </summary>
     private PayPalMode ConfiguredMode() =>
-        Require("mode").Trim().ToLowerInvariant() switch
+        Require(PayPalConfigKeys.Mode).Trim().ToLowerInvariant() switch
         {
             SandboxModeName => PayPalMode.Sandbox,
             LiveModeName => PayPalMode.Live,
@@ -456,7 +456,7 @@ public sealed class PayPalPaymentGateway : PaymentGatewayBase, IStoredCredential
 
     private PayPalCurrency ConfiguredCurrency()
     {
-        var configured = GetConfig("currency");
+        var configured = GetConfig(PayPalConfigKeys.Currency);
         // A blank currency setting falls back to USD. The value is trimmed before lookup.
         var alpha = string.IsNullOrWhiteSpace(configured) ? DefaultCurrency : configured.Trim();
 

@@ -207,7 +207,7 @@ internal sealed class PayPalWebhookEndpoint
     {
         // Only a resolved dispute with a capture id is looked up. Other events without an order id
         // give null.
-        if (@event.EventType != "CUSTOMER.DISPUTE.RESOLVED" || string.IsNullOrWhiteSpace(@event.CaptureId)) { return null; }
+        if (@event.EventType != PayPalWebhookEventTypes.DisputeResolved || string.IsNullOrWhiteSpace(@event.CaptureId)) { return null; }
 
         try
         {
@@ -285,11 +285,11 @@ internal sealed class PayPalWebhookEndpoint
     /// <param name="eventType">The PayPal event type being inspected.</param>
     private static bool RequiresAttention(string eventType)
     {
-        return eventType is "CUSTOMER.DISPUTE.CREATED"
-            or "CUSTOMER.DISPUTE.UPDATED"
-            or "CUSTOMER.DISPUTE.RESOLVED"
-            or "PAYMENT.CAPTURE.REVERSED"
-            or "PAYMENT.CAPTURE.DENIED";
+        return eventType is PayPalWebhookEventTypes.DisputeCreated
+            or PayPalWebhookEventTypes.DisputeUpdated
+            or PayPalWebhookEventTypes.DisputeResolved
+            or PayPalWebhookEventTypes.CaptureReversed
+            or PayPalWebhookEventTypes.CaptureDenied;
     }
 
     /// <summary>

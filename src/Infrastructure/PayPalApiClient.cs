@@ -313,7 +313,7 @@ internal sealed class PayPalApiClient : IPayPalApi
             var detail = Read<PayPalDisputeWire>(
                 await SendAuthorizedAsync(HttpMethod.Get, PayPalEndpoints.Dispute(summary.DisputeId!), "show dispute", null, null, false, ct),
                 "show dispute");
-            if (!string.Equals(detail.DisputeOutcome?.OutcomeCode, "RESOLVED_BUYER_FAVOUR", StringComparison.Ordinal))
+            if (!string.Equals(detail.DisputeOutcome?.OutcomeCode, PayPalDisputeOutcomes.ResolvedBuyerFavour, StringComparison.Ordinal))
             {
                 continue;
             }
