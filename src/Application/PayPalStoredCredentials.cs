@@ -7,7 +7,6 @@ using Renrelia.Hostpanel.Plugins.PayPal.Domain.Enums;
 using Microsoft.Extensions.Logging;
 using System.Security.Cryptography;
 using System.Text;
-using SdkStoredCharge = Hostpanel.Sdk.Plugins.Enums.StoredChargeOutcome;
 
 namespace Renrelia.Hostpanel.Plugins.PayPal.Application;
 
@@ -293,11 +292,11 @@ internal sealed class PayPalStoredCredentials
         // A pending payment is still with PayPal, so it is accepted, or handed to the payer when there is a page to act on, rather than declined.
         return status.State switch
         {
-            GatewayPaymentState.Completed => new StoredChargeResult(SdkStoredCharge.Succeeded, status.TransactionId, status.AmountMinor, status.Currency, null),
+            GatewayPaymentState.Completed => new StoredChargeResult(StoredChargeOutcome.Succeeded, status.TransactionId, status.AmountMinor, status.Currency, null),
             GatewayPaymentState.Failed or GatewayPaymentState.Refunded => Declined(),
             GatewayPaymentState.Pending => actionUrl is null
-                ? new StoredChargeResult(SdkStoredCharge.Accepted, null, null, null, null)
-                : new StoredChargeResult(SdkStoredCharge.RequiresAction, null, null, null, actionUrl),
+                ? new StoredChargeResult(StoredChargeOutcome.Accepted, null, null, null, null)
+                : new StoredChargeResult(StoredChargeOutcome.RequiresAction, null, null, null, actionUrl),
             _ => throw new InvalidOperationException("PayPal: the charge is in a state this plugin does not know."),
         };
     }
@@ -320,7 +319,7 @@ internal sealed class PayPalStoredCredentials
     /// </summary>
     private static StoredChargeResult Declined()
     {
-        return new StoredChargeResult(SdkStoredCharge.Declined, null, null, null, null);
+        return new StoredChargeResult(StoredChargeOutcome.Declined, null, null, null, null);
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using Hostpanel.Sdk.Plugins.Endpoints;
 using Hostpanel.Sdk.Plugins.Enums;
+using Hostpanel.Sdk.Plugins.Host;
 using Hostpanel.Sdk.Plugins.Store;
 using Renrelia.Hostpanel.Plugins.PayPal.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.PayPal.Domain.Enums;
@@ -230,9 +231,9 @@ internal sealed class PayPalWebhookEndpoint
     /// <param name="gatewayOrderId">PayPal order id whose state must be refreshed.</param>
     /// <param name="eventId">PayPal event id, used in the log.</param>
     /// <param name="ct">Cancels the call to the host.</param>
-    private async Task RequestOrderReadAsync(global::Hostpanel.Sdk.Plugins.Host.IPluginHostApi host, string? gatewayOrderId, string eventId, CancellationToken ct)
+    private async Task RequestOrderReadAsync(IPluginHostApi host, string? gatewayOrderId, string eventId, CancellationToken ct)
     {
-        if (string.IsNullOrWhiteSpace(gatewayOrderId) || host is not global::Hostpanel.Sdk.Plugins.Host.IPluginHostPaymentApi payment) { return; }
+        if (string.IsNullOrWhiteSpace(gatewayOrderId) || host is not IPluginHostPaymentApi payment) { return; }
 
         try
         {

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -82,7 +83,7 @@ internal static class PayPalRequestIds
         var material = string.Join(
             FieldSeparator,
             orderNumber,
-            amountMinor.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            amountMinor.ToString(CultureInfo.InvariantCulture),
             currencyAlpha,
             returnUrl);
 
@@ -126,13 +127,10 @@ internal static class PayPalRequestIds
         // A null list hashes like an empty one, with no item suffix at all.
         foreach (var item in items ?? [])
         {
-            var itemName = item.Name;
-            var quantity = item.Quantity;
-            var amount = item.UnitAmountMinor;
             // The length prefix counts UTF-16 chars, so a name holding a newline can't be read as
             // the start of the next field. Items keep list order, so reordering them yields a
             // different id.
-            material = $"{material}{FieldSeparator}item={itemName.Length}:{itemName}{FieldSeparator}{quantity}{FieldSeparator}{amount}";
+            material = $"{material}{FieldSeparator}item={item.Name.Length}:{item.Name}{FieldSeparator}{item.Quantity}{FieldSeparator}{item.UnitAmountMinor}";
         }
 
         // Always "hostpanel-order-" plus 64 hex characters, 80 in all, whatever the input length.
@@ -172,7 +170,7 @@ internal static class PayPalRequestIds
     /// A fresh, random correlation id for a vault setup-token mutation.
     /// </summary>
     public static string ForSetupToken()
-        => For(SetupTokenPrefix, Guid.NewGuid().ToString("N", System.Globalization.CultureInfo.InvariantCulture));
+        => For(SetupTokenPrefix, Guid.NewGuid().ToString("N", CultureInfo.InvariantCulture));
 
     /// <summary>
     /// The correlation id for capturing an approved order. Namespaced and, when too long, hashed:
@@ -184,7 +182,7 @@ internal static class PayPalRequestIds
     /// <summary>
     /// A fresh, random correlation id for refunding.
     /// </summary>
-    public static string ForRefund() => For(RefundPrefix, Guid.NewGuid().ToString("N", System.Globalization.CultureInfo.InvariantCulture));
+    public static string ForRefund() => For(RefundPrefix, Guid.NewGuid().ToString("N", CultureInfo.InvariantCulture));
 
     /// <summary>
     /// The correlation id for refunding toward a <b>known</b> refund — a specific prior attempt

@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using Hostpanel.Sdk.Plugins.Http;
+using Hostpanel.Sdk.Plugins.Payment;
 using Renrelia.Hostpanel.Plugins.PayPal.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.PayPal.Domain;
 using Renrelia.Hostpanel.Plugins.PayPal.Domain.Webhooks;
@@ -94,7 +95,7 @@ internal sealed class PayPalApiClient : IPayPalApi
     }
 
     public async Task<PayPalOrder> CreateOrderAsync(
-        global::Hostpanel.Sdk.Plugins.Payment.PaymentInstruction instruction,
+        PaymentInstruction instruction,
         PayPalCurrency currency,
         string? brandName,
         string requestId,

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Serialization;
-using HpPayPalOrder = Renrelia.Hostpanel.Plugins.PayPal.Domain.PayPalOrder;
-using HpPayPalCapture = Renrelia.Hostpanel.Plugins.PayPal.Domain.PayPalCapture;
-using HpPayPalRefund = Renrelia.Hostpanel.Plugins.PayPal.Domain.PayPalRefund;
+using Renrelia.Hostpanel.Plugins.PayPal.Domain;
 
 namespace Renrelia.Hostpanel.Plugins.PayPal.Infrastructure.Dtos;
 
@@ -14,7 +12,7 @@ internal sealed record PayPalOrderWire(
     [property: JsonPropertyName("purchase_units")] IReadOnlyList<PayPalPurchaseUnitWire>? PurchaseUnits = null,
     [property: JsonPropertyName("payment_source")] PayPalPaymentSourceWire? PaymentSource = null)
 {
-    public HpPayPalOrder ToDomain()
+    public PayPalOrder ToDomain()
     {
         // Prefers a "payer-action" link and falls back to "approve"; the approval address is null
         // when neither exists or links are absent.
@@ -28,7 +26,7 @@ internal sealed record PayPalOrderWire(
 
         // The vault part is null unless payment_source.paypal.attributes.vault is present all the
         // way down.
-        return new HpPayPalOrder(
+        return new PayPalOrder(
             Id,
             Status,
             action?.Href,
@@ -60,7 +58,7 @@ internal sealed record PayPalPaymentTokenWire(
     /// </summary>
     public bool IsPayPalAccount => PaymentSource?.Paypal != null;
 
-    public Domain.PayPalPaymentToken ToDomain() => new(Id, Customer?.Id);
+    public PayPalPaymentToken ToDomain() => new(Id, Customer?.Id);
 }
 
 internal sealed record PayPalPurchaseUnitWire(
@@ -70,7 +68,7 @@ internal sealed record PayPalRefundWire(
     [property: JsonPropertyName("id")] string Id,
     [property: JsonPropertyName("status")] string Status)
 {
-    public HpPayPalRefund ToDomain() => new(Id, Status);
+    public PayPalRefund ToDomain() => new(Id, Status);
 }
 
 internal sealed record PayPalRelatedIdsWire(
