@@ -41,7 +41,7 @@ internal sealed class PayPalApiClient : IPayPalApi
     private const int UnprocessableStatus = 422;
     private const int NotFoundStatus = 404;
 
-    // How far this reads a customer's token list. A page is five tokens, so this is one hundred saved cards.
+    // How far this reads a customer's token list. A page is five tokens, so this is one hundred saved accounts.
     // It stops one misbehaving account from being paged through without end.
     private const int MaxTokenPages = 20;
 
@@ -59,7 +59,7 @@ internal sealed class PayPalApiClient : IPayPalApi
 
     // The SDK's bounded send and read rather than an unbounded ReadAsStringAsync. The time provider drives
     // token caching.
-    private readonly PluginHttp _plugin;
+    private readonly PluginHttp _pluginHttp;
     private readonly PayPalClientOptions _options;
     private readonly ILogger _logger;
     private readonly TimeProvider _time;
@@ -91,7 +91,7 @@ internal sealed class PayPalApiClient : IPayPalApi
         _logger = logger;
         _time = time ?? TimeProvider.System;
         // One time provider serves both the token expiry checks and PluginHttp.
-        _plugin = new PluginHttp(_time);
+        _pluginHttp = new PluginHttp(_time);
     }
 
     public async Task<PayPalOrder> CreateOrderAsync(
@@ -546,14 +546,14 @@ internal sealed class PayPalApiClient : IPayPalApi
     {
         try
         {
-            using var response = await _plugin.SendAsync(_http, request, RequestTimeout, ct);
+            using var response = await _pluginHttp.SendAsync(_http, request, RequestTimeout, ct);
 
             // The answer must come from the host the request was sent to.
             PluginHttp.EnsureFinalHost(response, request.RequestUri);
 
             // The body is read within the size bound whatever the status, because a failure's body
             // carries the error name and debug id.
-            var body = await _plugin.ReadBoundedAsync(response, MaxBodyBytes, RequestTimeout, ct);
+            var body = await _pluginHttp.ReadBoundedAsync(response, MaxBodyBytes, RequestTimeout, ct);
             var text = Encoding.UTF8.GetString(body);
             if (response.IsSuccessStatusCode)
             {
